@@ -418,7 +418,7 @@ namespace ResMagik
 								//  File pattern matching
 								FileInfo startup = new FileInfo (InFile);
 								if (!relative) {
-									respath = startup.Directory + "\\" + resname;
+									respath = startup.Directory + Path.DirectorySeparatorChar.ToString () + resname;
 									if (Path.GetFileName (respath).Contains ("*")) {
 										if (!Directory.Exists (Path.GetDirectoryName (respath)))
 											respath = resname;
@@ -432,11 +432,11 @@ namespace ResMagik
 									respath = resname;
 									if (Path.GetFileName (respath).Contains ("*")) {
 										if (!Directory.Exists (Path.GetDirectoryName (respath)))
-											respath = startup.Directory + "\\" + resname;
+											respath = startup.Directory + Path.DirectorySeparatorChar.ToString () + resname;
 									} else {
 										if (!File.Exists (respath)) {
 											if (!Directory.Exists (respath))
-												respath = startup.Directory + "\\" + resname;
+												respath = startup.Directory + Path.DirectorySeparatorChar.ToString () + resname;
 										}
 									}
 								}
@@ -520,7 +520,7 @@ namespace ResMagik
 			object ResourceElement = null;
 			FileInfo resource = new FileInfo (ResFile);
 
-			switch(resource.Extension) {
+			switch(resource.Extension.TrimStart ('.')) {
 			case "ico":
 				ResourceElement = new Icon (ResFile);
 				break;
@@ -636,7 +636,7 @@ namespace ResMagik
 			string StrTabelFile = rm.GetString ("stringtable_file")
 				+ rm.GetString ("stringtable_file_extension");
 
-			while (File.Exists (OutDir + "\\" + StrTabelFile)) {
+			while (File.Exists (OutDir + Path.DirectorySeparatorChar + StrTabelFile)) {
 				StrCnt++;
 				StrTabelFile = rm.GetString ("stringtable_file") + "("
 				               + StrCnt + ")"
@@ -653,9 +653,9 @@ namespace ResMagik
 				case "System.String":
 					if (sw == null) {
 						try {
-							sw = new StreamWriter (OutDir + "\\" + StrTabelFile);
+							sw = new StreamWriter (OutDir + Path.DirectorySeparatorChar + StrTabelFile);
 						} catch {
-							ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + "\\" + StrTabelFile), ref errctr);
+							ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + Path.DirectorySeparatorChar + StrTabelFile), ref errctr);
 							break;
 						}
 					}
@@ -676,7 +676,7 @@ namespace ResMagik
 						if (VerboseMode)
 							Console.WriteLine("\t{0}) {1}, {2}", resctr, en.Key, type);
 					} catch {
-						ResourceError(string.Format(rm.GetString("file_error"), "", OutDir + "\\" + en.Key), ref errctr);
+						ResourceError(string.Format(rm.GetString("file_error"), "", OutDir + Path.DirectorySeparatorChar + en.Key), ref errctr);
 					}
 
 					if (rs2 != null)
@@ -693,7 +693,7 @@ namespace ResMagik
 						if (VerboseMode)
 							Console.WriteLine ("\t{0}) {1}, {2}", resctr, en.Key, type);
 					} catch {
-						ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + "\\" + en.Key), ref errctr);
+						ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + Path.DirectorySeparatorChar + en.Key), ref errctr);
 					}
 
 					if (rs != null)
@@ -708,7 +708,7 @@ namespace ResMagik
 						if (VerboseMode)
 							Console.WriteLine ("\t{0}) {1}, {2}", resctr, en.Key, type);
 					} catch {
-						ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + "\\" + en.Key), ref errctr);
+						ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + Path.DirectorySeparatorChar + en.Key), ref errctr);
 					}
 					break;
 				}
@@ -743,7 +743,7 @@ namespace ResMagik
 			if (!root.EndsWith (Path.DirectorySeparatorChar.ToString ()))
 				root += Path.DirectorySeparatorChar;
 
-			string full = Path.GetFullPath (OutDir + "\\" + Key);
+			string full = Path.GetFullPath (OutDir + Path.DirectorySeparatorChar + Key);
 			if (!full.StartsWith (root, StringComparison.OrdinalIgnoreCase))
 				throw new UnauthorizedAccessException (full);
 
