@@ -33,6 +33,8 @@ out=$(resmagik -cv in/list.txt out.resources)
 [[ $out == *"added:${T}5"*"Errors:$T${T}0"* ]]; ok "compile counts"
 [[ $out == *"greeting, System.String"* && $out == *"a.txt, System.Byte[]"* && $out == *"c.dat, System.Byte[]"* ]]; ok "compile strings and files"
 [[ $out == *"logo.png, System.Drawing.Bitmap"* && $out == *"app.ico, System.Drawing.Icon"* ]]; ok "compile images and icons"
+printf -- '  -s sub\n' > in/indent.txt
+[[ $(resmagik -c in/indent.txt indent.resources) == *"added:${T}1"*"Errors:$T${T}0"* ]]; ok "an indented option line"
 
 # Decompile into a missing folder
 out=$(resmagik -d out.resources dec)

@@ -364,6 +364,7 @@ namespace ResMagik
 				//  Does the line contain options?
 				if (resname.Length > 0 && !resname.TrimStart ().StartsWith (REMCHAR.ToString ()) && resname.TrimStart ().StartsWith (OPTCHAR.ToString ())) {
 					// Line options exist
+					resname = resname.TrimStart ();
 					if (resname.TrimStart ().Contains (ODCHAR.ToString ())) {
 						string opts = resname.Substring (1, resname.IndexOf (ODCHAR.ToString ()) - 1);
 						resname = resname.Substring (resname.IndexOf (ODCHAR.ToString ()) + 1);
