@@ -40,9 +40,9 @@ namespace ResMagik
 				return;
 			}
 
-			if (args [0].StartsWith (OPTCHAR.ToString ())) {
+			if (args [0].StartsWith (OPTCHAR)) {
 				// Remove option char
-				args [0] = args [0].Replace (OPTCHAR.ToString (), null);
+				args [0] = args [0].Replace (OPTCHAR, null);
 				if (args [0].Length > 0) {
 					// Check sub options
 					char c;
@@ -90,8 +90,8 @@ namespace ResMagik
 							t++;
 							if (args.Length >= 3) {
 								// Replace SPC with space char on both files
-								args [1] = args [1].Replace (SPC.ToString (), ODCHAR.ToString ());
-								args [2] = args [2].Replace (SPC.ToString (), ODCHAR.ToString ());
+								args [1] = args [1].Replace (SPC, ODCHAR);
+								args [2] = args [2].Replace (SPC, ODCHAR);
 								Compile (ref args [1], ref args [2]);
 								return;
 							}
@@ -105,8 +105,8 @@ namespace ResMagik
 							t++;
 							if (args.Length >= 3) {
 								// Replace SPC with space char on both files
-								args [1] = args [1].Replace (SPC.ToString (), ODCHAR.ToString ());
-								args [2] = args [2].Replace (SPC.ToString (), ODCHAR.ToString ());
+								args [1] = args [1].Replace (SPC, ODCHAR);
+								args [2] = args [2].Replace (SPC, ODCHAR);
 								DeCompile (ref args [1], ref args [2]);
 								return;
 							}
@@ -362,12 +362,12 @@ namespace ResMagik
 				SearchOption sdir = SearchOption.TopDirectoryOnly;
 
 				//  Does the line contain options?
-				if (resname.Length > 0 && !resname.TrimStart ().StartsWith (REMCHAR.ToString ()) && resname.TrimStart ().StartsWith (OPTCHAR.ToString ())) {
+				if (resname.Length > 0 && !resname.TrimStart ().StartsWith (REMCHAR) && resname.TrimStart ().StartsWith (OPTCHAR)) {
 					// Line options exist
 					resname = resname.TrimStart ();
-					if (resname.TrimStart ().Contains (ODCHAR.ToString ())) {
-						string opts = resname.Substring (1, resname.IndexOf (ODCHAR.ToString ()) - 1);
-						resname = resname.Substring (resname.IndexOf (ODCHAR.ToString ()) + 1);
+					if (resname.TrimStart ().Contains (ODCHAR)) {
+						string opts = resname.Substring (1, resname.IndexOf (ODCHAR) - 1);
+						resname = resname.Substring (resname.IndexOf (ODCHAR) + 1);
 
 						if (opts.Length > 0) {
 							if (resname.Length > 0) {
@@ -412,10 +412,10 @@ namespace ResMagik
 				//  Handle option characters
 				if (resname.Length > 0) {
 					// Check if line is a remark or not
-					if (!resname.TrimStart ().StartsWith (REMCHAR.ToString ()) || (resname.TrimStart ().StartsWith (REMCHAR.ToString ()) && allow != false)) {
+					if (!resname.TrimStart ().StartsWith (REMCHAR) || (resname.TrimStart ().StartsWith (REMCHAR) && allow != false)) {
 						if (pattern) {
 							// If line does not contain a string char or literal is enabled, treat it as a file path
-							if (!resname.Contains (STRCHAR.ToString ()) || literal) {
+							if (!resname.Contains (STRCHAR) || literal) {
 								//  File pattern matching
 								FileInfo startup = new FileInfo (InFile);
 								if (!relative) {
@@ -470,11 +470,11 @@ namespace ResMagik
 								}
 							} else {
 								//  String resources
-								if (resname.Substring (0, resname.IndexOf (STRCHAR.ToString ())).Length == 0) {
+								if (resname.Substring (0, resname.IndexOf (STRCHAR)).Length == 0) {
 									ResourceError (string.Format (rm.GetString ("str_id_error"), linectr), ref errctr);
 								} else {
-									object ResourceString = resname.Substring (resname.IndexOf (STRCHAR.ToString ()) + 1);
-									string ResourceID = resname.Substring (0, resname.IndexOf (STRCHAR.ToString ()));
+									object ResourceString = resname.Substring (resname.IndexOf (STRCHAR) + 1);
+									string ResourceID = resname.Substring (0, resname.IndexOf (STRCHAR));
 									try {
 										rw.AddResource (ResourceID, ResourceString);
 										resctr++;
