@@ -45,7 +45,6 @@ namespace ResMagik
 				args [0] = args [0].Replace (OPTCHAR, null);
 				if (args [0].Length > 0) {
 					// Check sub options
-					char c;
 					int t = 0;
 					foreach (char op in args [0]) {
 						switch (op) {
@@ -81,8 +80,7 @@ namespace ResMagik
 
 					// Check main options
 					foreach (char opt in args [0]) {
-						c = opt;
-						switch (c) {
+						switch (opt) {
 							//
 							//    Compile files into resources
 							//
@@ -281,7 +279,7 @@ namespace ResMagik
 
 		private static void License ()
 		{
-			byte ctrllines = (byte)0;
+			byte ctrllines = 0;
 
 			StreamReader sr;
 			try {
@@ -301,7 +299,7 @@ namespace ResMagik
 				Console.WriteLine (sr.ReadLine ());
 
 				if (ctrllines == 15) {
-					ctrllines = (byte)0;
+					ctrllines = 0;
 					Console.ReadKey (true);
 				}
 			}
@@ -365,7 +363,7 @@ namespace ResMagik
 				if (resname.Length > 0 && !resname.TrimStart ().StartsWith (REMCHAR) && resname.TrimStart ().StartsWith (OPTCHAR)) {
 					// Line options exist
 					resname = resname.TrimStart ();
-					if (resname.TrimStart ().Contains (ODCHAR)) {
+					if (resname.Contains (ODCHAR)) {
 						string opts = resname.Substring (1, resname.IndexOf (ODCHAR) - 1);
 						resname = resname.Substring (resname.IndexOf (ODCHAR) + 1);
 
