@@ -632,12 +632,12 @@ namespace ResMagik
 
 			StreamWriter sw = null;
 			uint StrCnt = 0;
-			string StrTabelFile = rm.GetString ("stringtable_file")
+			string StrTableFile = rm.GetString ("stringtable_file")
 				+ rm.GetString ("stringtable_file_extension");
 
-			while (File.Exists (OutDir + Path.DirectorySeparatorChar + StrTabelFile)) {
+			while (File.Exists (OutDir + Path.DirectorySeparatorChar + StrTableFile)) {
 				StrCnt++;
-				StrTabelFile = rm.GetString ("stringtable_file") + "("
+				StrTableFile = rm.GetString ("stringtable_file") + "("
 				               + StrCnt + ")"
 				               + rm.GetString ("stringtable_file_extension");
 			}
@@ -652,9 +652,9 @@ namespace ResMagik
 				case "System.String":
 					if (sw == null) {
 						try {
-							sw = new StreamWriter (OutDir + Path.DirectorySeparatorChar + StrTabelFile);
+							sw = new StreamWriter (OutDir + Path.DirectorySeparatorChar + StrTableFile);
 						} catch {
-							ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + Path.DirectorySeparatorChar + StrTabelFile), ref errctr);
+							ResourceError (string.Format (rm.GetString ("file_error"), "", OutDir + Path.DirectorySeparatorChar + StrTableFile), ref errctr);
 							break;
 						}
 					}
